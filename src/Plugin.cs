@@ -196,7 +196,7 @@ namespace PortalUniversal
                     string nome = Nome(par.Value);
                     Vector3 pos = par.Value.GetPosition();
                     Minimap.PinData marca;
-                    if (marcas.TryGetValue(par.Key, out marca) && marca != null)
+                    if (marcas.TryGetValue(par.Key, out marca) && marca != null && Minimap.instance.m_pins.Contains(marca))
                     {
                         marca.m_pos = pos;
                         marca.m_name = nome;

@@ -72,6 +72,9 @@ public class PluginTests
         Assert.All(Minimap.instance.m_pins, pin => Assert.True(pin.m_doubleSize && pin.m_type == Minimap.PinType.Icon3));
         Do("remove 1", "wait 1");
         Assert.Equal("B", Assert.Single(Minimap.instance.m_pins).m_name);
+        Minimap.instance = new Minimap();
+        Do("wait 1");
+        Assert.Single(Minimap.instance.m_pins);
     }
 
     [Fact]
