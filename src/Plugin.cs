@@ -86,8 +86,8 @@ namespace PortalUniversal
                 bool chefe = false;
                 if (RandEventSystem.instance != null)
                 {
-                    string duplo = RandEventSystem.instance.GetBossEvent();
-                    chefe = duplo != null && duplo.Length > 0;
+                    string evento = RandEventSystem.instance.GetBossEvent();
+                    chefe = evento != null && evento.Length > 0;
                 }
                 if (!chefe)
                 {
@@ -181,8 +181,8 @@ namespace PortalUniversal
                 List<ZDOID> sumidos = new List<ZDOID>();
                 // Keys are collected first because the dictionary cannot change while it is being
                 // enumerated.
-                foreach (KeyValuePair<ZDOID, Minimap.PinData> parelho in marcas)
-                    if (!vistos.ContainsKey(parelho.Key)) sumidos.Add(parelho.Key);
+                foreach (KeyValuePair<ZDOID, Minimap.PinData> par in marcas)
+                    if (!vistos.ContainsKey(par.Key)) sumidos.Add(par.Key);
                 for (int i = 0; i < sumidos.Count; i++)
                 {
                     Minimap.PinData marca;
@@ -211,9 +211,9 @@ namespace PortalUniversal
                     }
                 }
 
-                FieldInfo derrubou = typeof(Minimap).GetField("m_pinUpdateRequired", BindingFlags.Instance | BindingFlags.NonPublic);
+                FieldInfo atualizar = typeof(Minimap).GetField("m_pinUpdateRequired", BindingFlags.Instance | BindingFlags.NonPublic);
                 // Marks the map's pins for an update, so changed positions and names are redrawn.
-                if (derrubou != null) derrubou.SetValue(Minimap.instance, true);
+                if (atualizar != null) atualizar.SetValue(Minimap.instance, true);
             }
             catch (Exception e)
             {
@@ -226,8 +226,8 @@ namespace PortalUniversal
         {
             if (marcas.Count == 0) return;
             if (Minimap.instance != null)
-                foreach (KeyValuePair<ZDOID, Minimap.PinData> parelho in marcas)
-                    if (parelho.Value != null) Minimap.instance.RemovePin(parelho.Value);
+                foreach (KeyValuePair<ZDOID, Minimap.PinData> par in marcas)
+                    if (par.Value != null) Minimap.instance.RemovePin(par.Value);
             marcas.Clear();
         }
 
@@ -237,13 +237,13 @@ namespace PortalUniversal
             // Starting at the radius keeps only markers strictly inside it. Only x and z are
             // compared, so height is ignored.
             float menor = raio;
-            foreach (KeyValuePair<ZDOID, Minimap.PinData> parelho in marcas)
+            foreach (KeyValuePair<ZDOID, Minimap.PinData> par in marcas)
             {
-                if (parelho.Value == null) continue;
-                float dx = parelho.Value.m_pos.x - mundo.x;
-                float dz = parelho.Value.m_pos.z - mundo.z;
+                if (par.Value == null) continue;
+                float dx = par.Value.m_pos.x - mundo.x;
+                float dz = par.Value.m_pos.z - mundo.z;
                 float distancia = Mathf.Sqrt(dx * dx + dz * dz);
-                if (distancia < menor) { menor = distancia; melhor = parelho.Key; }
+                if (distancia < menor) { menor = distancia; melhor = par.Key; }
             }
             return melhor;
         }
