@@ -109,8 +109,7 @@ namespace PortalUniversal
             Minimap mapa = Minimap.instance;
             if (jogador == null || mapa == null || pontoTela == null || pinoPerto == null || ZDOMan.instance == null) return;
 
-            object clique = ZInput.pointerPosition;
-            Vector3 mundo = (Vector3)pontoTela.Invoke(mapa, new object[] { clique });
+            Vector3 mundo = (Vector3)pontoTela.Invoke(mapa, new object[] { ZInput.pointerPosition });
 
             float raio = 30f;
             if (raioProp != null) raio = (float)raioProp.GetValue(mapa, null);
